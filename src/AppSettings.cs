@@ -92,3 +92,8 @@ public sealed class AppSettings
         return string.IsNullOrEmpty(v) ? Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) : v;
     }
 }
+
+public enum Quality { Basse, Normale, Haute }
+
+/// <summary>Sources audio enregistrées : son système, micro ou les deux mixés.</summary>
+public enum AudioMode { Systeme, Micro, Mixte }
