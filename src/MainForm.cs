@@ -100,10 +100,9 @@ public sealed class MainForm : Form
         var recorder = new Recorder();
         try
         {
-            await recorder.StartAsync(_s, new Progress<string>(t => _status.Text = t), () => MessageBox.Show(this,
+            await recorder.StartAsync(_s, _mute.Checked, new Progress<string>(t => _status.Text = t), () => MessageBox.Show(this,
                 "FFmpeg est introuvable. Le télécharger depuis gyan.dev (build « essentials ») ?", Text,
                 MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes);
-            recorder.Engine!.Muted = _mute.Checked;
             _recorder = recorder;
             _record.Text = "Arrêter";
             _timer.Start();

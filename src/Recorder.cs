@@ -19,14 +19,14 @@ public sealed class Recorder
     /// Resolves FFmpeg, picks the encoder, counts down, then starts the audio engine and FFmpeg. A
     /// refusal or failure throws InvalidOperationException and leaves nothing running.
     /// </summary>
-    public async Task StartAsync(AppSettings s, IProgress<string> progress, Func<bool> askDownload)
+    public async Task StartAsync(AppSettings s, bool muted, IProgress<string> progress, Func<bool> askDownload)
     {
         var ffmpeg = await FFmpegTools.EnsureAsync(progress, askDownload, CancellationToken.None);
         _encoder ??= await FFmpegTools.DetectEncoderAsync(ffmpeg, CancellationToken.None);
         if (s.Countdown)
             for (int i = 3; i > 0; i--) { progress.Report(i + "…"); await Task.Delay(1000); }
 
-        Engine = new AudioEngine(s.Audio, s.SystemDeviceId, s.MicDeviceId) { SystemGain = s.SystemGain, MicGain = s.MicGain };
+        Engine = new AudioEngine(s.Audio, s.SystemDeviceId, s.MicDeviceId) { SystemGain = s.SystemGain, MicGain = s.MicGain, Muted = muted };
         Directory.CreateDirectory(s.OutputFolder);
         File = Path.Combine(s.OutputFolder, $"TaldaRix {DateTime.Now:yyyy-MM-dd HH-mm-ss}.mp4");
         // Une DDA qui échoue aussitôt est retentée une fois en GDI.

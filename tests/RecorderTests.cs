@@ -19,7 +19,7 @@ public class RecorderTests
     {
         var dir = TestEnv.Fresh();
         var recorder = new Recorder();
-        await recorder.StartAsync(Settings(dir, 0), new Progress<string>(), () => false);
+        await recorder.StartAsync(Settings(dir, 0), false, new Progress<string>(), () => false);
         await Task.Delay(2500);
         var file = recorder.Stop();
 
@@ -40,7 +40,7 @@ public class RecorderTests
         var dir = TestEnv.Fresh();
         var recorder = new Recorder();
         var ex = await Assert.ThrowsAsync<InvalidOperationException>(() =>
-            recorder.StartAsync(Settings(dir, 100000), new Progress<string>(), () => false));
+            recorder.StartAsync(Settings(dir, 100000), false, new Progress<string>(), () => false));
         Assert.StartsWith("FFmpeg s'est arrêté : ", ex.Message);
         Assert.Contains("outside the screen", ex.Message);
         Assert.Null(recorder.Engine);
