@@ -36,7 +36,7 @@ namespace NAudio.CoreAudioApi
         internal static MMDevice Default(DataFlow flow) =>
             Files(flow).Select(f => new MMDevice(f)).FirstOrDefault() ?? throw NotFound();
 
-        static COMException NotFound() => new("Élément introuvable.", E_NOTFOUND);
+        static COMException NotFound() => new("Élément introuvable", E_NOTFOUND);
 
         public void Dispose() { }
     }
