@@ -30,7 +30,7 @@ public sealed class Recorder
         Directory.CreateDirectory(s.OutputFolder);
         File = Path.Combine(s.OutputFolder, $"TaldaRix {DateTime.Now:yyyy-MM-dd HH-mm-ss}.mp4");
         // Une DDA qui échoue aussitôt est retentée une fois en GDI.
-        if (!Launch(ffmpeg, s, false, out bool dda) && !(dda && Launch(ffmpeg, s, true, out _)))
+        if (!Launch(ffmpeg, s, false, out bool dda) && !(dda && Launch(ffmpeg, s, true, out dda)))
         {
             Engine.Dispose();
             Engine = null;
