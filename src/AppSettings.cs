@@ -37,8 +37,8 @@ public sealed class AppSettings
     public string OutputFolder { get; set; } = DefaultOutputFolder();
     public Quality Quality { get; set; } = Quality.Normale;
     public AudioMode Audio { get; set; } = AudioMode.Mixte;
-    public string SystemDeviceId { get; set; }
-    public string MicDeviceId { get; set; }
+    public string? SystemDeviceId { get; set; }
+    public string? MicDeviceId { get; set; }
     public float SystemGain { get; set; } = 1f;
     public float MicGain { get; set; } = 1f;
 
