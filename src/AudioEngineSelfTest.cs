@@ -11,7 +11,6 @@ internal static class AudioEngineSelfTest
     /// <summary>Construit les adaptateurs du mix (mono et 6 canaux vers stéréo, gain) sans matériel.</summary>
     public static void Run()
     {
-        _ = new float[8];
         _ = new AudioEngine.StereoSampleProvider(new Fake(1));
         _ = new AudioEngine.StereoSampleProvider(new Fake(6));
         _ = new AudioEngine.GainSampleProvider(new Fake(1), () => 0.5f);
